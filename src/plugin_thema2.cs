@@ -702,6 +702,7 @@ namespace plugins
 				foreach (XmlNode id in identificacaorps)
 				{
 					numeroRPS = id.ChildNodes.Item(0).InnerText;
+					break;
 				}
 				string mensagens = "";
 				string situacao = "";
@@ -863,7 +864,7 @@ namespace plugins
 				{
 					if ( resposta == null || resposta.Count == 0 )
 					{
-						resposta = doc.GetElementsByTagName("MensagemRetornoLote", "*");
+						resposta = doc.GetElementsByTagName("MensagemRetorno", "*");
 						if ( resposta.Count == 0 )
 						{
 							mensagens = "<MensagemRetorno><Codigo>E999</Codigo>" +

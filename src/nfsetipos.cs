@@ -1,0 +1,337 @@
+// Tipos do ABRASF 2.01 (http://www.abrasf.org.br/nfse.xsd) que o integrador lê com o XmlSerializer e entrega aos plugins.
+using System;
+using System.Xml.Serialization;
+
+namespace nfsetipos
+{
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	[XmlRoot(Namespace = "http://www.abrasf.org.br/nfse.xsd", IsNullable = false)]
+	public class EnviarLoteRpsEnvio
+	{
+		public tcLoteRps LoteRps;
+	}
+
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	public class tcLoteRps
+	{
+		[XmlAttribute]
+		public string Id;
+		public string NumeroLote;
+		public tcCpfCnpj CpfCnpj;
+		public string InscricaoMunicipal;
+		public int QuantidadeRps;
+		[XmlArrayItem("Rps", IsNullable = false)]
+		public tcDeclaracaoPrestacaoServico[] ListaRps;
+	}
+
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	public class tcDeclaracaoPrestacaoServico
+	{
+		public tcInfDeclaracaoPrestacaoServico InfDeclaracaoPrestacaoServico;
+	}
+
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	public class tcInfDeclaracaoPrestacaoServico
+	{
+		public tcInfRps Rps;
+		[XmlElement(DataType = "date")]
+		public DateTime Competencia;
+		public tcDadosServico Servico;
+		public tcIdentificacaoPrestador Prestador;
+		public tcDadosTomador Tomador;
+		public tcDadosIntermediario Intermediario;
+		public tcDadosConstrucaoCivil ConstrucaoCivil;
+		public sbyte RegimeEspecialTributacao;
+		[XmlIgnore]
+		public bool RegimeEspecialTributacaoSpecified;
+		public sbyte OptanteSimplesNacional;
+		public sbyte IncentivoFiscal;
+	}
+
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	public class tcInfRps
+	{
+		[XmlAttribute]
+		public string Id;
+		public tcIdentificacaoRps IdentificacaoRps;
+		[XmlElement(DataType = "date")]
+		public DateTime DataEmissao;
+		public sbyte Status;
+		public tcIdentificacaoRps RpsSubstituido;
+	}
+
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	public class tcIdentificacaoRps
+	{
+		public string Numero;
+		public string Serie;
+		public sbyte Tipo;
+	}
+
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	public class tcDadosServico
+	{
+		public tcValoresDeclaracaoServico Valores;
+		public sbyte IssRetido;
+		public sbyte ResponsavelRetencao;
+		[XmlIgnore]
+		public bool ResponsavelRetencaoSpecified;
+		public string ItemListaServico;
+		public int CodigoCnae;
+		[XmlIgnore]
+		public bool CodigoCnaeSpecified;
+		public string CodigoTributacaoMunicipio;
+		public string Discriminacao;
+		public int CodigoMunicipio;
+		public string CodigoPais;
+		public sbyte ExigibilidadeISS;
+		public int MunicipioIncidencia;
+		[XmlIgnore]
+		public bool MunicipioIncidenciaSpecified;
+		public string NumeroProcesso;
+	}
+
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	public class tcValoresDeclaracaoServico
+	{
+		public decimal ValorServicos;
+		public decimal ValorDeducoes;
+		[XmlIgnore]
+		public bool ValorDeducoesSpecified;
+		public decimal ValorPis;
+		[XmlIgnore]
+		public bool ValorPisSpecified;
+		public decimal ValorCofins;
+		[XmlIgnore]
+		public bool ValorCofinsSpecified;
+		public decimal ValorInss;
+		[XmlIgnore]
+		public bool ValorInssSpecified;
+		public decimal ValorIr;
+		[XmlIgnore]
+		public bool ValorIrSpecified;
+		public decimal ValorCsll;
+		[XmlIgnore]
+		public bool ValorCsllSpecified;
+		public decimal OutrasRetencoes;
+		[XmlIgnore]
+		public bool OutrasRetencoesSpecified;
+		public decimal ValorIss;
+		[XmlIgnore]
+		public bool ValorIssSpecified;
+		public decimal Aliquota;
+		[XmlIgnore]
+		public bool AliquotaSpecified;
+		public decimal DescontoIncondicionado;
+		[XmlIgnore]
+		public bool DescontoIncondicionadoSpecified;
+		public decimal DescontoCondicionado;
+		[XmlIgnore]
+		public bool DescontoCondicionadoSpecified;
+	}
+
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	public class tcIdentificacaoPrestador
+	{
+		public tcCpfCnpj CpfCnpj;
+		public string InscricaoMunicipal;
+	}
+
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	public class tcCpfCnpj
+	{
+		[XmlElement("Cnpj", typeof(string))]
+		[XmlElement("Cpf", typeof(string))]
+		[XmlChoiceIdentifier("ItemElementName")]
+		public string Item;
+		[XmlIgnore]
+		public ItemChoiceType ItemElementName;
+	}
+
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd", IncludeInSchema = false)]
+	public enum ItemChoiceType
+	{
+		Cnpj,
+		Cpf,
+	}
+
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	public class tcDadosTomador
+	{
+		public tcIdentificacaoTomador IdentificacaoTomador;
+		public string RazaoSocial;
+		public tcEndereco Endereco;
+		public tcContato Contato;
+	}
+
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	public class tcIdentificacaoTomador
+	{
+		public tcCpfCnpj CpfCnpj;
+		public string InscricaoMunicipal;
+	}
+
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	public class tcEndereco
+	{
+		public string Endereco;
+		public string Numero;
+		public string Complemento;
+		public string Bairro;
+		public int CodigoMunicipio;
+		[XmlIgnore]
+		public bool CodigoMunicipioSpecified;
+		public string Uf;
+		public int CodigoPais;
+		[XmlIgnore]
+		public bool CodigoPaisSpecified;
+		public string Cep;
+	}
+
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	public class tcContato
+	{
+		public string Telefone;
+		public string Email;
+	}
+
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	public class tcDadosPrestador
+	{
+		public tcEndereco Endereco;
+	}
+
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	public class tcDadosIntermediario
+	{
+		public tcIdentificacaoIntermediario IdentificacaoIntermediario;
+		public string RazaoSocial;
+	}
+
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	public class tcIdentificacaoIntermediario
+	{
+		public tcCpfCnpj CpfCnpj;
+		public string InscricaoMunicipal;
+	}
+
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	public class tcDadosConstrucaoCivil
+	{
+	}
+
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	[XmlRoot(Namespace = "http://www.abrasf.org.br/nfse.xsd", IsNullable = false)]
+	public class ConsultarLoteRpsEnvio
+	{
+		public tcIdentificacaoPrestador Prestador;
+		public string Protocolo;
+	}
+
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	[XmlRoot(Namespace = "http://www.abrasf.org.br/nfse.xsd", IsNullable = false)]
+	public class ConsultarNfseRpsEnvio
+	{
+		public tcIdentificacaoRps IdentificacaoRps;
+		public tcIdentificacaoPrestador Prestador;
+	}
+
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	[XmlRoot(Namespace = "http://www.abrasf.org.br/nfse.xsd", IsNullable = false)]
+	public class ConsultarNfseFaixaEnvio
+	{
+		public tcIdentificacaoPrestador Prestador;
+		public ConsultarNfseFaixaEnvioFaixa Faixa;
+	}
+
+	[XmlType(AnonymousType = true, Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	public class ConsultarNfseFaixaEnvioFaixa
+	{
+		public string NumeroNfseInicial;
+	}
+
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	[XmlRoot(Namespace = "http://www.abrasf.org.br/nfse.xsd", IsNullable = false)]
+	public class CancelarNfseEnvio
+	{
+		public tcPedidoCancelamento Pedido;
+	}
+
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	public class tcPedidoCancelamento
+	{
+		public tcInfPedidoCancelamento InfPedidoCancelamento;
+	}
+
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	public class tcInfPedidoCancelamento
+	{
+		public tcIdentificacaoNfse IdentificacaoNfse;
+	}
+
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	public class tcIdentificacaoNfse
+	{
+		public string Numero;
+		public tcCpfCnpj CpfCnpj;
+		public string InscricaoMunicipal;
+		public int CodigoMunicipio;
+	}
+
+	[XmlType(AnonymousType = true, Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	[XmlRoot(Namespace = "http://www.abrasf.org.br/nfse.xsd", IsNullable = false)]
+	public class ListaMensagemRetorno
+	{
+		[XmlElement("MensagemRetorno")]
+		public tcMensagemRetorno[] MensagemRetorno;
+	}
+
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	public class tcMensagemRetorno
+	{
+		public string Codigo;
+		public string Mensagem;
+		public string Correcao;
+	}
+
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	public class tcInfNfse
+	{
+		[XmlAttribute]
+		public string Id;
+		public string Numero;
+		public string CodigoVerificacao;
+		public DateTime DataEmissao;
+		public string NfseSubstituida;
+		public string OutrasInformacoes;
+		public tcValoresNfse ValoresNfse;
+		public decimal ValorCredito;
+		[XmlIgnore]
+		public bool ValorCreditoSpecified;
+		public tcEndereco EnderecoPrestadorServico;
+		public tcIdentificacaoOrgaoGerador OrgaoGerador;
+		public tcDeclaracaoPrestacaoServico DeclaracaoPrestacaoServico;
+	}
+
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	public class tcValoresNfse
+	{
+		public decimal BaseCalculo;
+		[XmlIgnore]
+		public bool BaseCalculoSpecified;
+		public decimal Aliquota;
+		[XmlIgnore]
+		public bool AliquotaSpecified;
+		public decimal ValorIss;
+		[XmlIgnore]
+		public bool ValorIssSpecified;
+		public decimal ValorLiquidoNfse;
+	}
+
+	[XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+	public class tcIdentificacaoOrgaoGerador
+	{
+		public int CodigoMunicipio;
+		public string Uf;
+	}
+}
