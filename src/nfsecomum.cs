@@ -53,7 +53,7 @@ namespace nfsecomum
 			foreach (XmlElement elemento in elementos)
 			{
 				SignedXml assinatura = new SignedXml(documento);
-				assinatura.SigningKey = certificado.PrivateKey;
+				assinatura.SigningKey = certificado.GetRSAPrivateKey();
 				Reference referencia = new Reference("#" + elemento.GetAttribute(atributoId));
 				referencia.AddTransform(new XmlDsigEnvelopedSignatureTransform());
 				referencia.AddTransform(new XmlDsigC14NTransform());
