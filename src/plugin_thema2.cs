@@ -141,7 +141,8 @@ namespace plugins
 					resposta = ConsultarSituacaoLoteRps(envioSituacao, url, certificado);
 					ini = resposta.IndexOf("<Situacao>") + 10;
 					fim = resposta.IndexOf("</Situacao>");
-					situacao = resposta.Substring(ini, fim - ini);
+					// Sem Situacao a resposta só tem mensagens de erro: a consulta do lote as devolve
+					situacao = fim < 0 ? "3" : resposta.Substring(ini, fim - ini);
 					Log.WriteLine("Situacao: " + situacao);
 					/*
 					0 = Aguardar
@@ -405,7 +406,7 @@ namespace plugins
                	infRPSDest.IdentificacaoRps.Tipo = infRPSOrig.IdentificacaoRps.Tipo;
                	infRPSDest.DataEmissao = infRPSOrig.DataEmissao;
                	int codigoMunicipioPrestador = orig.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio;
-               	int codigoMunicipioCliente = infDeclaracaoOrig.Tomador != null ? infDeclaracaoOrig.Tomador.Endereco.CodigoMunicipio : 0;
+               	int codigoMunicipioCliente = infDeclaracaoOrig.Tomador != null && infDeclaracaoOrig.Tomador.Endereco != null ? infDeclaracaoOrig.Tomador.Endereco.CodigoMunicipio : 0;
                	int codigoMunicipioServico = infDeclaracaoOrig.Servico.MunicipioIncidencia;
                	// Natureza operacao
 				if (infDeclaracaoOrig.Tomador != null)
@@ -432,7 +433,7 @@ namespace plugins
 					else if ( (codigoMunicipioPrestador != codigoMunicipioServico) && (infDeclaracaoOrig.Servico.IssRetido == 2) )
 						infRPSDest.NaturezaOperacao = 64;
 				}
-               	if (infDeclaracaoOrig.Tomador != null && infDeclaracaoOrig.Tomador.Endereco.Uf.Equals("EX"))
+               	if (infDeclaracaoOrig.Tomador != null && infDeclaracaoOrig.Tomador.Endereco != null && infDeclaracaoOrig.Tomador.Endereco.Uf.Equals("EX"))
                		infRPSDest.NaturezaOperacao = 79;
 
                	infRPSDest.RegimeEspecialTributacaoSpecified = infDeclaracaoOrig.RegimeEspecialTributacaoSpecified;
@@ -535,7 +536,7 @@ namespace plugins
                		nfse_thema2.tcDadosTomador tomadorDest = infRPSDest.Tomador;               		
                		tcDadosTomador tomadorOrig = infDeclaracaoOrig.Tomador;
                		// Identificação
-               		if ( (tomadorOrig.IdentificacaoTomador != null) && ! tomadorOrig.Endereco.Uf.Equals("EX") )
+               		if ( (tomadorOrig.IdentificacaoTomador != null) && (tomadorOrig.Endereco == null || ! tomadorOrig.Endereco.Uf.Equals("EX")) )
                		{
                			tomadorDest.IdentificacaoTomador = new nfse_thema2.tcIdentificacaoTomador();
                			
@@ -608,10 +609,10 @@ namespace plugins
                         "<ListaMensagemRetorno>" +
                         "<MensagemRetorno>" +
                         "<Codigo>" + xnldCodigo[0].InnerText + "</Codigo>" +
-                        "<Mensagem>" + xnldMensagem1[0].InnerText + "</Mensagem>";
+                        "<Mensagem>" + System.Security.SecurityElement.Escape(xnldMensagem1[0].InnerText) + "</Mensagem>";
 					if ( xnldCorrecao != null && xnldCorrecao.Count > 0 && xnldCorrecao[0].InnerText != "")
 					{
-						dest += "<Correcao>" + xnldCorrecao[0].InnerText + "</Correcao>";
+						dest += "<Correcao>" + System.Security.SecurityElement.Escape(xnldCorrecao[0].InnerText) + "</Correcao>";
 					}
 					dest += "</MensagemRetorno>" +
 						"</ListaMensagemRetorno>" +
@@ -629,7 +630,7 @@ namespace plugins
 							mensagens += "" +
                                 "<MensagemRetorno>" +
                                 "<Codigo>" + xndMR.ChildNodes.Item(0).InnerText + "</Codigo>" +
-                                "<Mensagem>" + xndMR.ChildNodes.Item(1).InnerText + "</Mensagem>";
+                                "<Mensagem>" + System.Security.SecurityElement.Escape(xndMR.ChildNodes.Item(1).InnerText) + "</Mensagem>";
 							mensagens += "</MensagemRetorno>";
 						}
 						dest = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
@@ -728,7 +729,7 @@ namespace plugins
 						"<DataEmissao>" + emissao[0].InnerText + "</DataEmissao>" +
 						"<Status>1</Status>" +
 						"</Rps>" +
-						"<Competencia>" + emissao[0].InnerText + "</Competencia>" +
+						"<Competencia>" + competencia[0].InnerText + "</Competencia>" +
 						"</InfDeclaracaoPrestacaoServico>" +
 						"</DeclaracaoPrestacaoServico>" +
 						"</InfNfse>" +
@@ -750,14 +751,14 @@ namespace plugins
 						}
 						XmlNodeList codigos = doc.GetElementsByTagName("Codigo", "*");
 						XmlNodeList mensagemnp = doc.GetElementsByTagName("Mensagem", "*");
-						XmlNodeList correcoes = doc.GetElementsByTagName("Correcao", "*");
 						for (int i = 0; i < codigos.Count; i++){
+							XmlElement correcao = codigos[i].ParentNode["Correcao", codigos[i].NamespaceURI];
 	                        mensagens = "" +
 	                           mensagens +
 	                           "<MensagemRetorno>" +
 	                           "<Codigo>" + codigos[i].InnerText + "</Codigo>" +
-	                           "<Mensagem>" + mensagemnp[i].InnerText + "</Mensagem>"+
-	                           "<Correcao>" + correcoes[i].InnerText + "</Correcao>"+
+	                           "<Mensagem>" + System.Security.SecurityElement.Escape(mensagemnp[i].InnerText) + "</Mensagem>"+
+	                           (correcao != null ? "<Correcao>" + System.Security.SecurityElement.Escape(correcao.InnerText) + "</Correcao>" : "") +
 	                           "</MensagemRetorno>";
 	                        situacao = "3";
 							Log.WriteLine("RESP " + mensagens);
@@ -878,7 +879,7 @@ namespace plugins
 	                        mensagens = mensagens +
 	                           "<MensagemRetorno>" +
 	                           "<Codigo>" + codigos[i].InnerText + "</Codigo>" +
-	                           "<Mensagem>" + mensagemnp[i].InnerText + "</Mensagem>"+
+	                           "<Mensagem>" + System.Security.SecurityElement.Escape(mensagemnp[i].InnerText) + "</Mensagem>"+
 	                           "</MensagemRetorno>";
 							Log.WriteLine("RESP " + mensagens);
 						}
@@ -1007,13 +1008,13 @@ namespace plugins
 						}
 						XmlNodeList codigos = doc.GetElementsByTagName("Codigo", "*");
 						XmlNodeList mensagemnp = doc.GetElementsByTagName("Mensagem", "*");
-						XmlNodeList correcoes = doc.GetElementsByTagName("Correcao", "*");
 						for (int i = 0; i < codigos.Count; i++){
+							XmlElement correcao = codigos[i].ParentNode["Correcao", codigos[i].NamespaceURI];
 	                        mensagens = mensagens +
 	                           "<MensagemRetorno>" +
 	                           "<Codigo>" + codigos[i].InnerText + "</Codigo>" +
-	                           "<Mensagem>" + mensagemnp[i].InnerText + "</Mensagem>"+
-	                           "<Correcao>" + correcoes[i].InnerText + "</Correcao>"+
+	                           "<Mensagem>" + System.Security.SecurityElement.Escape(mensagemnp[i].InnerText) + "</Mensagem>"+
+	                           (correcao != null ? "<Correcao>" + System.Security.SecurityElement.Escape(correcao.InnerText) + "</Correcao>" : "") +
 	                           "</MensagemRetorno>";
 							Log.WriteLine("RESP " + mensagens);
 						}
@@ -1075,7 +1076,7 @@ namespace plugins
 						mensagens += "" +
                            "<MensagemRetorno>" +
                            "<Codigo>" + n.ChildNodes.Item(0).InnerText + "</Codigo>" +
-                           "<Mensagem>" + n.ChildNodes.Item(1).InnerText + "</Mensagem>" +
+                           "<Mensagem>" + System.Security.SecurityElement.Escape(n.ChildNodes.Item(1).InnerText) + "</Mensagem>" +
                            "</MensagemRetorno>";
 					}
 					// Monta resposta
@@ -1130,11 +1131,11 @@ namespace plugins
                 nfseDest.ValoresNfse.AliquotaSpecified = false;
                 nfseDest.ValoresNfse.ValorIssSpecified = false;
                 nfseDest.ValoresNfse.ValorLiquidoNfse = nfseOrig.Servico.Valores.ValorServicos -
-                        (nfseOrig.Servico.Valores.ValorPisSpecified ? 0 : nfseOrig.Servico.Valores.ValorPis) -
-                        (nfseOrig.Servico.Valores.ValorCofinsSpecified ? 0 : nfseOrig.Servico.Valores.ValorCofins) -
-                        (nfseOrig.Servico.Valores.ValorInssSpecified ? 0 : nfseOrig.Servico.Valores.ValorInss) -
-                        (nfseOrig.Servico.Valores.ValorIrSpecified ? 0 : nfseOrig.Servico.Valores.ValorIr) -
-                        (nfseOrig.Servico.Valores.ValorCsllSpecified ? 0 : nfseOrig.Servico.Valores.ValorCsll);
+                        (nfseOrig.Servico.Valores.ValorPisSpecified ? nfseOrig.Servico.Valores.ValorPis : 0) -
+                        (nfseOrig.Servico.Valores.ValorCofinsSpecified ? nfseOrig.Servico.Valores.ValorCofins : 0) -
+                        (nfseOrig.Servico.Valores.ValorInssSpecified ? nfseOrig.Servico.Valores.ValorInss : 0) -
+                        (nfseOrig.Servico.Valores.ValorIrSpecified ? nfseOrig.Servico.Valores.ValorIr : 0) -
+                        (nfseOrig.Servico.Valores.ValorCsllSpecified ? nfseOrig.Servico.Valores.ValorCsll : 0);
             }
             nfseDest.ValorCreditoSpecified = false;
             if (nfseOrig.PrestadorServico != null)
@@ -1278,7 +1279,9 @@ namespace plugins
         {
             string numeroNfe = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero;
             string cpfCnpj = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
-            string dataHora = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(respPrefeitura);
+            string dataHora = doc.GetElementsByTagName("DataHoraCancelamento", "*")[0].InnerText;
             string mensagem = "";
             string retornoCancelamento = "<RetCancelamento><NfseCancelamento versao=\"2.01\"><Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>" + numeroNfe + "</Numero><CpfCnpj><Cnpj>" + cpfCnpj + "</Cnpj></CpfCnpj><InscricaoMunicipal>" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal + "</InscricaoMunicipal><CodigoMunicipio>" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio + "</CodigoMunicipio></IdentificacaoNfse><CodigoCancelamento>2</CodigoCancelamento></InfPedidoCancelamento></Pedido><DataHora>" + dataHora  + "</DataHora></Confirmacao></NfseCancelamento></RetCancelamento>";
             return retornoCancelamento;

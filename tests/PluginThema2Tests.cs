@@ -3,7 +3,9 @@ using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Security;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
@@ -20,14 +22,16 @@ public class PluginThema2Tests : IDisposable
 	private readonly IPluginSolucao plugin = new plugin_thema2();
 	private readonly X509Certificate2 certificado = new X509Certificate2(Path.Combine(pasta, "certificado_teste.pfx"), "1234");
 	private readonly ServidorThema servidor;
-	private readonly string url;
+	private readonly string url = UrlLivre();
+	private readonly HttpListener servicoFixo = new HttpListener();
+	// Mensagens de erro do ABRASF 1.0, a primeira sem a Correcao, que é opcional
+	private const string ERROS = "<ListaMensagemRetorno xmlns=\"http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd\">" +
+		"<MensagemRetorno><Codigo>E10</Codigo><Mensagem>RPS já informado.</Mensagem></MensagemRetorno>" +
+		"<MensagemRetorno><Codigo>E11</Codigo><Mensagem>Número do RPS inválido.</Mensagem><Correcao>Informe o número do RPS.</Correcao></MensagemRetorno>" +
+		"</ListaMensagemRetorno>";
 
 	public PluginThema2Tests()
 	{
-		TcpListener livre = new TcpListener(IPAddress.Loopback, 0);
-		livre.Start();
-		url = "http://localhost:" + ((IPEndPoint)livre.LocalEndpoint).Port + "/nfse/services/";
-		livre.Stop();
 		servidor = new ServidorThema(url);
 		servidor.Inicia();
 	}
@@ -35,6 +39,49 @@ public class PluginThema2Tests : IDisposable
 	public void Dispose()
 	{
 		servidor.Para();
+		servicoFixo.Close();
+	}
+
+	private static string UrlLivre()
+	{
+		TcpListener livre = new TcpListener(IPAddress.Loopback, 0);
+		livre.Start();
+		string endereco = "http://localhost:" + ((IPEndPoint)livre.LocalEndpoint).Port + "/nfse/services/";
+		livre.Stop();
+		return endereco;
+	}
+
+	// Um serviço que dá a cada operação SOAP a resposta ABRASF 1.0 que o teste pede (pares operação, resposta),
+	// para as respostas de erro que o stand-in não dá
+	private string ServicoFixo(params string[] respostas)
+	{
+		string endereco = UrlLivre();
+		servicoFixo.Prefixes.Add(endereco);
+		servicoFixo.Start();
+		new Thread(delegate() {
+			try
+			{
+				while (true)
+				{
+					HttpListenerContext contexto = servicoFixo.GetContext();
+					XmlDocument envelope = new XmlDocument();
+					envelope.Load(contexto.Request.InputStream);
+					string operacao = envelope.GetElementsByTagName("Body", "*")[0].FirstChild.LocalName;
+					string resposta = respostas[Array.IndexOf(respostas, operacao) + 1];
+					byte[] bytes = System.Text.Encoding.UTF8.GetBytes("<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\"><soapenv:Body>" +
+						"<ns:" + operacao + "Response xmlns:ns=\"http://server.nfse.thema.inf.br\"><ns:return>" + SecurityElement.Escape(resposta) +
+						"</ns:return></ns:" + operacao + "Response></soapenv:Body></soapenv:Envelope>");
+					contexto.Response.ContentType = "text/xml; charset=utf-8";
+					contexto.Response.OutputStream.Write(bytes, 0, bytes.Length);
+					contexto.Response.Close();
+				}
+			}
+			catch (Exception)
+			{
+				// serviço fechado
+			}
+		}) { IsBackground = true }.Start();
+		return endereco;
 	}
 
 	private static T Le<T>(string arquivo)
@@ -52,10 +99,10 @@ public class PluginThema2Tests : IDisposable
 		return resposta;
 	}
 
-	private string EnviaSincrono()
+	private string EnviaSincrono(string endereco)
 	{
 		string resposta = "";
-		plugin.BeltaroEnviarLoteRpsSincrono(Le<BeltaroEnviarLoteRpsEnvio>("lote.xml"), url, certificado, 3, 0, ref resposta);
+		plugin.BeltaroEnviarLoteRpsSincrono(Le<BeltaroEnviarLoteRpsEnvio>("lote.xml"), endereco, certificado, 3, 0, ref resposta);
 		return resposta;
 	}
 
@@ -75,12 +122,12 @@ public class PluginThema2Tests : IDisposable
 		return resposta;
 	}
 
-	private string ConsultaNfse(string numero)
+	private string ConsultaNfse(string numero, string endereco)
 	{
 		BeltaroConsultarNfseEnvio envio = Le<BeltaroConsultarNfseEnvio>("consultar-nfse.xml");
 		envio.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseInicial = numero;
 		string resposta = "";
-		plugin.BeltaroConsultarNfse(envio, url, certificado, ref resposta);
+		plugin.BeltaroConsultarNfse(envio, endereco, certificado, ref resposta);
 		return resposta;
 	}
 
@@ -135,14 +182,28 @@ public class PluginThema2Tests : IDisposable
 		string resposta = Envia(Le<BeltaroEnviarLoteRpsEnvio>("lote.xml"));
 		Assert.Equal("1", Valor(resposta, "/n:EnviarLoteRpsResposta/n:Protocolo"));
 		Assert.Equal("1", Valor(resposta, "/n:EnviarLoteRpsResposta/n:NumeroLote"));
+		// Um tomador sem endereço, que é opcional
+		BeltaroEnviarLoteRpsEnvio semEndereco = Le<BeltaroEnviarLoteRpsEnvio>("lote.xml");
+		semEndereco.EnviarLoteRpsEnvio.LoteRps.ListaRps[1].InfDeclaracaoPrestacaoServico.Tomador.Endereco = null;
+		Assert.Equal("2", Valor(Envia(semEndereco), "/n:EnviarLoteRpsResposta/n:Protocolo"));
 	}
 
 	[Fact]
 	public void EnviarSincronoEsperaANfse()
 	{
-		string resposta = EnviaSincrono();
+		string resposta = EnviaSincrono(url);
 		Assert.Equal("4", Valor(resposta, "/n:ConsultarLoteRpsResposta/n:Situacao"));
 		Assert.Equal("1", Valor(resposta, "//n:CompNfse/n:Nfse/n:InfNfse/n:Numero"));
+		// A consulta da situação responde só com erros: voltam as mensagens da consulta do lote, cada uma com a sua Correcao
+		resposta = EnviaSincrono(ServicoFixo(
+			"recepcionarLoteRpsLimitado", "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd\"><NumeroLote>1</NumeroLote>" +
+				"<DataRecebimento>2026-12-14T10:00:00</DataRecebimento><Protocolo>7</Protocolo></EnviarLoteRpsResposta>",
+			"consultarSituacaoLoteRps", "<ConsultarSituacaoLoteRpsResposta>" + ERROS + "</ConsultarSituacaoLoteRpsResposta>",
+			"consultarLoteRps", "<ConsultarLoteRpsResposta>" + ERROS + "</ConsultarLoteRpsResposta>"));
+		Assert.Equal("3", Valor(resposta, "/n:ConsultarLoteRpsResposta/n:Situacao"));
+		Assert.Equal("E10", Valor(resposta, "//n:MensagemRetorno[1]/n:Codigo"));
+		Assert.Null(Valor(resposta, "//n:MensagemRetorno[1]/n:Correcao"));
+		Assert.Equal("Informe o número do RPS.", Valor(resposta, "//n:MensagemRetorno[2]/n:Correcao"));
 	}
 
 	[Fact]
@@ -168,8 +229,12 @@ public class PluginThema2Tests : IDisposable
 	public void ConsultarNfsePelaFaixa()
 	{
 		Envia(Le<BeltaroEnviarLoteRpsEnvio>("lote.xml"));
-		string resposta = ConsultaNfse("2");
+		string resposta = ConsultaNfse("2", url);
 		Assert.Equal("2", Valor(resposta, "/n:ConsultarNfseFaixaResposta/n:ListaNfse/n:CompNfse/n:Nfse/n:InfNfse/n:Numero"));
+		// Mensagens de erro, uma sem Correcao
+		resposta = ConsultaNfse("2", ServicoFixo("consultarNfse", "<ConsultarNfseResposta>" + ERROS + "</ConsultarNfseResposta>"));
+		Assert.Equal("E10", Valor(resposta, "/n:ConsultarNfseFaixaResposta/n:ListaMensagemRetorno/n:MensagemRetorno[1]/n:Codigo"));
+		Assert.Equal("Informe o número do RPS.", Valor(resposta, "//n:MensagemRetorno[2]/n:Correcao"));
 	}
 
 	[Fact]
@@ -245,7 +310,7 @@ public class PluginThema2Tests : IDisposable
 	public void RpsRepetidoDeixaOLoteProcessadoComErro()
 	{
 		Envia(Le<BeltaroEnviarLoteRpsEnvio>("lote.xml"));
-		string resposta = EnviaSincrono();
+		string resposta = EnviaSincrono(url);
 		Assert.Equal("3", Valor(resposta, "/n:ConsultarLoteRpsResposta/n:Situacao"));
 		Assert.Null(Valor(resposta, "//n:ListaNfse"));
 		Assert.Equal("E10", Valor(resposta, "//n:MensagemRetorno[1]/n:Codigo"));
@@ -255,7 +320,7 @@ public class PluginThema2Tests : IDisposable
 	[Fact]
 	public void ProtocoloRpsENumeroDesconhecidos()
 	{
-		string lote = ConsultaLote(), rps = ConsultaRps("1"), nfse = ConsultaNfse("1");
+		string lote = ConsultaLote(), rps = ConsultaRps("1"), nfse = ConsultaNfse("1", url);
 		Assert.Equal("3", Valor(lote, "/n:ConsultarLoteRpsResposta/n:Situacao"));
 		Assert.Equal("E86", Valor(lote, "//n:ListaMensagemRetorno/n:MensagemRetorno/n:Codigo"));
 		Assert.Equal("E78", Valor(rps, "/n:ConsultarNfseRpsResposta/n:ListaMensagemRetorno/n:MensagemRetorno/n:Codigo"));
