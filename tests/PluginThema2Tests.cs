@@ -3,9 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Security;
 using System.Security.Cryptography.X509Certificates;
-using System.Threading;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
@@ -23,7 +21,7 @@ public class PluginThema2Tests : IDisposable
 	private readonly X509Certificate2 certificado = new X509Certificate2(Path.Combine(pasta, "certificado_teste.pfx"), "1234");
 	private readonly ServidorThema servidor;
 	private readonly string url = UrlLivre();
-	private readonly HttpListener servicoFixo = new HttpListener();
+	private ServidorThema servicoFixo;
 	// Mensagens de erro do ABRASF 1.0, a primeira sem a Correcao, que é opcional
 	private const string ERROS = "<ListaMensagemRetorno xmlns=\"http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd\">" +
 		"<MensagemRetorno><Codigo>E10</Codigo><Mensagem>RPS já informado.</Mensagem></MensagemRetorno>" +
@@ -39,7 +37,8 @@ public class PluginThema2Tests : IDisposable
 	public void Dispose()
 	{
 		servidor.Para();
-		servicoFixo.Close();
+		if (servicoFixo != null)
+			servicoFixo.Para();
 	}
 
 	private static string UrlLivre()
@@ -51,36 +50,28 @@ public class PluginThema2Tests : IDisposable
 		return endereco;
 	}
 
-	// Um serviço que dá a cada operação SOAP a resposta ABRASF 1.0 que o teste pede (pares operação, resposta),
+	// O stand-in com a resposta ABRASF 1.0 que o teste pede a cada operação SOAP (pares operação, resposta),
 	// para as respostas de erro que o stand-in não dá
+	private class ServidorComRespostas : ServidorThema
+	{
+		private readonly string[] respostas;
+
+		public ServidorComRespostas(string prefixo, string[] respostas) : base(prefixo)
+		{
+			this.respostas = respostas;
+		}
+
+		protected override string Executa(string operacao, string xml)
+		{
+			return respostas[Array.IndexOf(respostas, operacao) + 1];
+		}
+	}
+
 	private string ServicoFixo(params string[] respostas)
 	{
 		string endereco = UrlLivre();
-		servicoFixo.Prefixes.Add(endereco);
-		servicoFixo.Start();
-		new Thread(delegate() {
-			try
-			{
-				while (true)
-				{
-					HttpListenerContext contexto = servicoFixo.GetContext();
-					XmlDocument envelope = new XmlDocument();
-					envelope.Load(contexto.Request.InputStream);
-					string operacao = envelope.GetElementsByTagName("Body", "*")[0].FirstChild.LocalName;
-					string resposta = respostas[Array.IndexOf(respostas, operacao) + 1];
-					byte[] bytes = System.Text.Encoding.UTF8.GetBytes("<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\"><soapenv:Body>" +
-						"<ns:" + operacao + "Response xmlns:ns=\"http://server.nfse.thema.inf.br\"><ns:return>" + SecurityElement.Escape(resposta) +
-						"</ns:return></ns:" + operacao + "Response></soapenv:Body></soapenv:Envelope>");
-					contexto.Response.ContentType = "text/xml; charset=utf-8";
-					contexto.Response.OutputStream.Write(bytes, 0, bytes.Length);
-					contexto.Response.Close();
-				}
-			}
-			catch (Exception)
-			{
-				// serviço fechado
-			}
-		}) { IsBackground = true }.Start();
+		servicoFixo = new ServidorComRespostas(endereco, respostas);
+		servicoFixo.Inicia();
 		return endereco;
 	}
 

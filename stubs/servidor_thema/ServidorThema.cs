@@ -108,7 +108,7 @@ namespace servidor_thema
 			}
 		}
 
-		private string Executa(string operacao, string xml)
+		protected virtual string Executa(string operacao, string xml)
 		{
 			string raiz;
 			switch (operacao)
