@@ -623,7 +623,6 @@ namespace plugins
 				{
 					if (xnldMensagem != null && xnldMensagem.Count > 0) 
 					{
-						xnldMensagem = xmlDocumentOrig.GetElementsByTagName("MensagemRetorno", "*");
 						string mensagens = "";						
 						foreach (XmlNode xndMR in xnldMensagem)
 						{
@@ -813,20 +812,16 @@ namespace plugins
 				XmlDocument doc = new XmlDocument();
 				XmlNodeList resposta = null;
 				XmlNodeList emissao = null;
-				XmlNodeList competencia = null;
 				XmlNodeList numero = null;
 				XmlNodeList serie = null;
 				XmlNodeList codVerificacao = null;
-				XmlNodeList isSN = null;
 				XmlNodeList identificacaorps = null;
 				string numeroRPS="";
 				doc.LoadXml(respPref);
 				emissao = doc.GetElementsByTagName("DataEmissao", "*");
-				competencia = doc.GetElementsByTagName("DataEmissao", "*");
 				numero = doc.GetElementsByTagName("Numero", "*");
 				serie = doc.GetElementsByTagName("Serie", "*");
 				codVerificacao = doc.GetElementsByTagName("CodigoVerificacao", "*");
-				isSN = doc.GetElementsByTagName("OptanteSimplesNacional", "*");
 				identificacaorps = doc.GetElementsByTagName("IdentificacaoRps", "*");
 				foreach (XmlNode id in identificacaorps)
 				{
@@ -946,18 +941,14 @@ namespace plugins
 				XmlDocument doc = new XmlDocument();
 				XmlNodeList resposta = null;
 				XmlNodeList emissao = null;
-				XmlNodeList competencia = null;
 				XmlNodeList numero = null;
 				XmlNodeList codVerificacao = null;
-				XmlNodeList isSN = null;
 				XmlNodeList identificacaorps = null;
 				string numeroRPS="";
 				doc.LoadXml(respPref);
 				emissao = doc.GetElementsByTagName("DataEmissao", "*");
-				competencia = doc.GetElementsByTagName("DataEmissao", "*");
 				numero = doc.GetElementsByTagName("Numero", "*");
 				codVerificacao = doc.GetElementsByTagName("CodigoVerificacao", "*");
-				isSN = doc.GetElementsByTagName("OptanteSimplesNacional", "*");
 				identificacaorps = doc.GetElementsByTagName("IdentificacaoRps", "*");
 				foreach (XmlNode id in identificacaorps)
 				{
@@ -1050,11 +1041,7 @@ namespace plugins
 			{
 				XmlDocument doc = new XmlDocument();
 				XmlNodeList resposta = null;
-				XmlNodeList numero = null;
-				doc.LoadXml(orig.ToString());
-				// No caso de cancelar...
-				// Busca o número da nota..
-				numero = doc.GetElementsByTagName("Numero", "*");       
+				doc.LoadXml(orig);
 				XmlNodeList dataHora = doc.GetElementsByTagName("DataHoraCancelamento", "*");
 				string dh = dataHora.Count > 0 ? dataHora[0].InnerText : null;
 				// Se houve cancelamento
@@ -1062,7 +1049,7 @@ namespace plugins
 				{
 					dest = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" +
 						"<CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
-						MontaRetCancelamento(orig.ToString(), envio) +
+						MontaRetCancelamento(orig, envio) +
 						"</CancelarNfseResposta>";
 				}
 				else
@@ -1282,7 +1269,6 @@ namespace plugins
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(respPrefeitura);
             string dataHora = doc.GetElementsByTagName("DataHoraCancelamento", "*")[0].InnerText;
-            string mensagem = "";
             string retornoCancelamento = "<RetCancelamento><NfseCancelamento versao=\"2.01\"><Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>" + numeroNfe + "</Numero><CpfCnpj><Cnpj>" + cpfCnpj + "</Cnpj></CpfCnpj><InscricaoMunicipal>" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal + "</InscricaoMunicipal><CodigoMunicipio>" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio + "</CodigoMunicipio></IdentificacaoNfse><CodigoCancelamento>2</CodigoCancelamento></InfPedidoCancelamento></Pedido><DataHora>" + dataHora  + "</DataHora></Confirmacao></NfseCancelamento></RetCancelamento>";
             return retornoCancelamento;
         }
