@@ -586,18 +586,18 @@ namespace plugins
 			string dest = "";
 			XmlDocument xmlDocumentOrig = new XmlDocument();
 			XmlNodeList xnldRecebimento = null;
-			XmlNodeList xnldMensagem = null;
+			XmlNodeList xnldMensagemRetorno = null;
 			XmlNodeList xnldCodigo = null;
-			XmlNodeList xnldMensagem1 = null;
+			XmlNodeList xnldMensagem = null;
 			XmlNodeList xnldCorrecao = null;
 			dest = orig;
 			try
 			{
 				xmlDocumentOrig.LoadXml(dest);
 				xnldRecebimento = xmlDocumentOrig.GetElementsByTagName("DataRecebimento", "*");
-				xnldMensagem = xmlDocumentOrig.GetElementsByTagName("MensagemRetorno", "*");
+				xnldMensagemRetorno = xmlDocumentOrig.GetElementsByTagName("MensagemRetorno", "*");
 				xnldCodigo = xmlDocumentOrig.GetElementsByTagName("Codigo", "*");
-				xnldMensagem1 = xmlDocumentOrig.GetElementsByTagName("Mensagem", "*");
+				xnldMensagem = xmlDocumentOrig.GetElementsByTagName("Mensagem", "*");
 				xnldCorrecao = xmlDocumentOrig.GetElementsByTagName("Correcao", "*");
 				Log.WriteLine("Passou aqui: ");
 				
@@ -609,7 +609,7 @@ namespace plugins
                         "<ListaMensagemRetorno>" +
                         "<MensagemRetorno>" +
                         "<Codigo>" + xnldCodigo[0].InnerText + "</Codigo>" +
-                        "<Mensagem>" + System.Security.SecurityElement.Escape(xnldMensagem1[0].InnerText) + "</Mensagem>";
+                        "<Mensagem>" + System.Security.SecurityElement.Escape(xnldMensagem[0].InnerText) + "</Mensagem>";
 					if ( xnldCorrecao != null && xnldCorrecao.Count > 0 && xnldCorrecao[0].InnerText != "")
 					{
 						dest += "<Correcao>" + System.Security.SecurityElement.Escape(xnldCorrecao[0].InnerText) + "</Correcao>";
@@ -621,10 +621,10 @@ namespace plugins
 				// Resposta de processamento
 				else
 				{
-					if (xnldMensagem != null && xnldMensagem.Count > 0) 
+					if (xnldMensagemRetorno != null && xnldMensagemRetorno.Count > 0) 
 					{
 						string mensagens = "";						
-						foreach (XmlNode xndMR in xnldMensagem)
+						foreach (XmlNode xndMR in xnldMensagemRetorno)
 						{
 							mensagens += "" +
                                 "<MensagemRetorno>" +
@@ -749,14 +749,14 @@ namespace plugins
 								"</MensagemRetorno>";
 						}
 						XmlNodeList codigos = doc.GetElementsByTagName("Codigo", "*");
-						XmlNodeList mensagemnp = doc.GetElementsByTagName("Mensagem", "*");
+						XmlNodeList textosMensagem = doc.GetElementsByTagName("Mensagem", "*");
 						for (int i = 0; i < codigos.Count; i++){
 							XmlElement correcao = codigos[i].ParentNode["Correcao", codigos[i].NamespaceURI];
 	                        mensagens = "" +
 	                           mensagens +
 	                           "<MensagemRetorno>" +
 	                           "<Codigo>" + codigos[i].InnerText + "</Codigo>" +
-	                           "<Mensagem>" + System.Security.SecurityElement.Escape(mensagemnp[i].InnerText) + "</Mensagem>"+
+	                           "<Mensagem>" + System.Security.SecurityElement.Escape(textosMensagem[i].InnerText) + "</Mensagem>"+
 	                           (correcao != null ? "<Correcao>" + System.Security.SecurityElement.Escape(correcao.InnerText) + "</Correcao>" : "") +
 	                           "</MensagemRetorno>";
 	                        situacao = "3";
@@ -869,12 +869,12 @@ namespace plugins
 								"</MensagemRetorno>";
 						}
 						XmlNodeList codigos = doc.GetElementsByTagName("Codigo", "*");
-						XmlNodeList mensagemnp = doc.GetElementsByTagName("Mensagem", "*");
+						XmlNodeList textosMensagem = doc.GetElementsByTagName("Mensagem", "*");
 						for (int i = 0; i < codigos.Count; i++){
 	                        mensagens = mensagens +
 	                           "<MensagemRetorno>" +
 	                           "<Codigo>" + codigos[i].InnerText + "</Codigo>" +
-	                           "<Mensagem>" + System.Security.SecurityElement.Escape(mensagemnp[i].InnerText) + "</Mensagem>"+
+	                           "<Mensagem>" + System.Security.SecurityElement.Escape(textosMensagem[i].InnerText) + "</Mensagem>"+
 	                           "</MensagemRetorno>";
 							Log.WriteLine("RESP " + mensagens);
 						}
@@ -998,13 +998,13 @@ namespace plugins
 								"</MensagemRetorno>";
 						}
 						XmlNodeList codigos = doc.GetElementsByTagName("Codigo", "*");
-						XmlNodeList mensagemnp = doc.GetElementsByTagName("Mensagem", "*");
+						XmlNodeList textosMensagem = doc.GetElementsByTagName("Mensagem", "*");
 						for (int i = 0; i < codigos.Count; i++){
 							XmlElement correcao = codigos[i].ParentNode["Correcao", codigos[i].NamespaceURI];
 	                        mensagens = mensagens +
 	                           "<MensagemRetorno>" +
 	                           "<Codigo>" + codigos[i].InnerText + "</Codigo>" +
-	                           "<Mensagem>" + System.Security.SecurityElement.Escape(mensagemnp[i].InnerText) + "</Mensagem>"+
+	                           "<Mensagem>" + System.Security.SecurityElement.Escape(textosMensagem[i].InnerText) + "</Mensagem>"+
 	                           (correcao != null ? "<Correcao>" + System.Security.SecurityElement.Escape(correcao.InnerText) + "</Correcao>" : "") +
 	                           "</MensagemRetorno>";
 							Log.WriteLine("RESP " + mensagens);
@@ -1264,12 +1264,12 @@ namespace plugins
 
         public string MontaRetCancelamento(string respPrefeitura,BeltaroCancelarNfseEnvio envio)
         {
-            string numeroNfe = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero;
+            string numeroNfse = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero;
             string cpfCnpj = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(respPrefeitura);
             string dataHora = doc.GetElementsByTagName("DataHoraCancelamento", "*")[0].InnerText;
-            string retornoCancelamento = "<RetCancelamento><NfseCancelamento versao=\"2.01\"><Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>" + numeroNfe + "</Numero><CpfCnpj><Cnpj>" + cpfCnpj + "</Cnpj></CpfCnpj><InscricaoMunicipal>" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal + "</InscricaoMunicipal><CodigoMunicipio>" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio + "</CodigoMunicipio></IdentificacaoNfse><CodigoCancelamento>2</CodigoCancelamento></InfPedidoCancelamento></Pedido><DataHora>" + dataHora  + "</DataHora></Confirmacao></NfseCancelamento></RetCancelamento>";
+            string retornoCancelamento = "<RetCancelamento><NfseCancelamento versao=\"2.01\"><Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>" + numeroNfse + "</Numero><CpfCnpj><Cnpj>" + cpfCnpj + "</Cnpj></CpfCnpj><InscricaoMunicipal>" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal + "</InscricaoMunicipal><CodigoMunicipio>" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio + "</CodigoMunicipio></IdentificacaoNfse><CodigoCancelamento>2</CodigoCancelamento></InfPedidoCancelamento></Pedido><DataHora>" + dataHora  + "</DataHora></Confirmacao></NfseCancelamento></RetCancelamento>";
             return retornoCancelamento;
         }
 	}
